@@ -89,9 +89,16 @@ namespace SpreadsheetEditor.Controls.Formulas
             switch (node)
             {
                 case NameNode name:
-                    // A name that evaluates to a range (SUM(total_jobs)) aggregates like one.
-                    foreach (var v in Flatten(ResolveName(name.Name)))
-                        yield return v;
+                    // A name that evaluates to a range (SUM(total_jobs)) aggregates like one. It
+                    // is marked like EvalName does, so a name inside its own target gives #CIRC!.
+                    if (!namesVisiting.Add(name.Name))
+                        throw new FormulaRuntimeException("#CIRC!");
+                    try
+                    {
+                        foreach (var v in Flatten(ResolveName(name.Name)))
+                            yield return v;
+                    }
+                    finally { namesVisiting.Remove(name.Name); }
                     break;
                 case RangeNode r:
                     {
