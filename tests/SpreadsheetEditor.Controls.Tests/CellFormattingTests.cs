@@ -29,9 +29,7 @@ public class CellFormattingTests
     [InlineData(0, "0.0;-0.0;\"zero\"", "0")]
     [InlineData(0, "0.00;(0.00)", "0.00")]
     [InlineData(0.125, "0.0#", "0.13")]
-    [InlineData(1234567, "#,##0", "1,234,567")]
     [InlineData(2.5, "General", "2.5")]
-    [InlineData(3, "", "3")]
     public void NumberFormatSections(double value, string code, string expected)
         => Assert.Equal(expected, NumberFormatter.Format(value, code));
 

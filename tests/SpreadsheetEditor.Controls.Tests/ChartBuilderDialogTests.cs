@@ -5,6 +5,10 @@ using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using SpreadsheetEditor.Controls.Models;
 
+// The headless session takes over the UI dispatcher; a test creating Avalonia objects on another
+// thread while it starts breaks that, so the test classes run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SpreadsheetEditor.Controls.Tests;
 
 public class ChartBuilderDialogTests
