@@ -55,7 +55,7 @@ public static class NumberFormatter
         // The sign is added back below, so only the magnitude is formatted. Percent scales by 100,
         // so 0.125 with "0.0%" gives "12.5%".
         double magnitude = Math.Abs(value) * (percent ? 100 : 1);
-        string pattern = (grouping ? "#,##0" : "0") + (decimals > 0 ? "." + new string('0', decimals) : string.Empty);
+        string pattern = (grouping ? "#,##0" : "0") + (decimals > 0 ? "." + section.Substring(section.IndexOf('.') + 1, decimals) : string.Empty);
         string num = magnitude.ToString(pattern, CultureInfo.InvariantCulture);
         string body = (dollar ? "$" : string.Empty) + num + (percent ? "%" : string.Empty);
         if (value < 0)

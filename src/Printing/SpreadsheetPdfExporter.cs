@@ -240,10 +240,14 @@ public static class SpreadsheetPdfExporter
         float rowTop = layout.GridTop;
         for (int r = start; r < end; r++)
         {
+            // Spilling cells are drawn in a second pass, so the fills of the cells they spill onto lie under their text.
+            for (int pass = 0; pass < 2; pass++)
             for (int c = 0; c <= layout.LastColumn; c++)
             {
                 if (layout.Covered.Contains((r, c)))
                     continue; // paints nothing (no border) — the anchor's span box draws it
+                if (layout.Spills.ContainsKey((r, c)) != (pass == 1))
+                    continue;
 
                 var cell = sheet.GetCell(new CellAddress(r, c));
                 int colSpan = 1;

@@ -233,7 +233,8 @@ public partial class CellViewModel : ObservableObject
 
     /// <summary>Updates the per-cell flag via <paramref name="setFlag"/>, then re-expands this cell's effective runs, maps every run through <paramref name="transform"/>, and commits that list through <see cref="SetRichRuns"/>.
     /// <para>
-    /// For a formula cell only the per-cell flag is updated; its runs are left alone so the formula is preserved.
+    /// For a formula cell, or a uniform cell shown through its number format, only the per-cell flag is updated; its runs are left
+    /// alone so the formula or the unformatted value is preserved.
     /// </para>
     /// <para>
     /// <paramref name="setFlag"/> runs BEFORE <see cref="EffectiveRuns"/> is re-expanded, since its "no rich-text runs" fallback reads the
@@ -246,7 +247,7 @@ public partial class CellViewModel : ObservableObject
         // single run from the per-cell flags, so the transformed runs already carry the new value.
         setFlag();
 
-        if (IsFormula)
+        if (IsFormula || (runs is null && NumberFormat is not null))
             return;
 
         // This turns a uniform cell into a rich-text cell. From then on the runs are non-null, and

@@ -29,6 +29,7 @@ public class CellFormattingTests
     [InlineData(0, "0.0;-0.0;\"zero\"", "0")]
     [InlineData(0, "0.00;(0.00)", "0.00")]
     [InlineData(0.125, "0.0#", "0.13")]
+    [InlineData(1.5, "0.##", "1.5")]
     [InlineData(2.5, "General", "2.5")]
     public void NumberFormatSections(double value, string code, string expected)
         => Assert.Equal(expected, NumberFormatter.Format(value, code));
@@ -63,7 +64,7 @@ public class CellFormattingTests
     }
 
     [Fact]
-    public void FormulaCellsKeepOneRunAndTheirFormula()
+    public void FormulaAndFormattedCellsKeepOneRunAndTheirText()
     {
         var sheet = new SpreadsheetViewModel(1, 2);
         sheet.SetCell(new(0, 0), "=1+1");
@@ -75,5 +76,13 @@ public class CellFormattingTests
         Assert.Null(cell.Runs);
         Assert.Equal("2", Assert.Single(cell.EffectiveRuns).Text);
         Assert.True(cell.EffectiveRuns[0].Bold);
+
+        sheet.SetCell(new(0, 1), "1234.5");
+        var formatted = sheet.GetCell(new(0, 1))!;
+        formatted.NumberFormat = "$#,##0.00";
+        formatted.ToggleWholeBold();
+        Assert.Equal("1234.5", formatted.Text);
+        Assert.Equal("$1,234.50", Assert.Single(formatted.EffectiveRuns).Text);
+        Assert.True(formatted.IsAllBold);
     }
 }

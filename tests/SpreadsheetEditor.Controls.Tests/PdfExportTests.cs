@@ -91,6 +91,7 @@ public class PdfExportTests
         sheet.SetCell(new(0, 1), "hidden");
         sheet.SetMerges([new MergeRange(0, 0, 1, 2)]);
         sheet.SetCell(new(1, 0), "a long text that runs on");
+        sheet.GetCell(new(1, 1))!.BackgroundColor = Colors.Yellow;
         sheet.SetCell(new(2, 0), "a long text that runs on");
         sheet.SetCell(new(2, 1), ".");
         sheet.SetCell(new(2, 2), "wide");
