@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Threading.Tasks;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -20,7 +22,7 @@ public static class ChartBuilderDialog
     /// Resolves to null on Cancel. When allowDataOptions is false, the range box is hidden and its
     /// text is returned unchecked. Per-series boxes appear only if seriesSources has entries.
     /// </summary>
-    public static System.Threading.Tasks.Task<ChartBuilderResult?> ShowAsync(
+    public static Task<ChartBuilderResult?> ShowAsync(
         Window owner,
         string defaultRange,
         ChartBuilderResult? initial = null,
@@ -89,7 +91,7 @@ public static class ChartBuilderDialog
                 new StackPanel { Width = 96, Children = { stepBox } },
             },
         };
-        TextBlock error = new() { Foreground = Brushes.IndianRed, IsVisible = false, TextWrapping = global::Avalonia.Media.TextWrapping.Wrap };
+        TextBlock error = new() { Foreground = Brushes.IndianRed, IsVisible = false, TextWrapping = TextWrapping.Wrap };
         Button ok = new()
         {
             Content = editing ? "Save" : "Create",
@@ -106,7 +108,7 @@ public static class ChartBuilderDialog
         };
         StackPanel panel = new()
         {
-            Margin = new global::Avalonia.Thickness(16),
+            Margin = new Thickness(16),
             Spacing = 6,
         };
 
@@ -134,12 +136,12 @@ public static class ChartBuilderDialog
                 seriesRangeBoxes.Add(box);
                 // A blank series title falls back to a generic caption, so the box is never
                 // unlabelled.
-                panel.Children.Add(new TextBlock { Text = string.IsNullOrWhiteSpace(title) ? "Values" : title, Foreground = Brushes.Gray, Margin = new global::Avalonia.Thickness(0, 2, 0, 0) });
+                panel.Children.Add(new TextBlock { Text = string.IsNullOrWhiteSpace(title) ? "Values" : title, Foreground = Brushes.Gray, Margin = new Thickness(0, 2, 0, 0) });
                 panel.Children.Add(box);
             }
             // Category text is never validated because it may hold plain names instead of a range.
             categoryRangeBox = new TextBox { Text = categorySource ?? string.Empty, PlaceholderText = "Range (E9:E10) or names (Income, Expenses)" };
-            panel.Children.Add(new TextBlock { Text = "Categories", Foreground = Brushes.Gray, Margin = new global::Avalonia.Thickness(0, 2, 0, 0) });
+            panel.Children.Add(new TextBlock { Text = "Categories", Foreground = Brushes.Gray, Margin = new Thickness(0, 2, 0, 0) });
             panel.Children.Add(categoryRangeBox);
         }
         panel.Children.Add(Label("Title"));
@@ -211,7 +213,7 @@ public static class ChartBuilderDialog
                 CategorySource: categoryRangeBox?.Text));
         };
         // A null result is how the caller tells a cancel from a saved chart.
-        cancel.Click += (_, _) => dialog.Close((ChartBuilderResult?)null);
+        cancel.Click += (_, _) => dialog.Close(null);
 
         return dialog.ShowDialog<ChartBuilderResult?>(owner);
     }
@@ -222,12 +224,12 @@ public static class ChartBuilderDialog
     /// -5.
     /// </summary>
     private static double? ParseOptional(string? text) =>
-        double.TryParse(text, System.Globalization.NumberStyles.Any, CultureInfo.InvariantCulture, out double v) ? v : null;
+        double.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out double v) ? v : null;
 
     private static TextBlock Label(string text) => new()
     {
         Text = text,
         FontWeight = FontWeight.SemiBold,
-        Margin = new global::Avalonia.Thickness(0, 4, 0, 0),
+        Margin = new Thickness(0, 4, 0, 0),
     };
 }
