@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -97,7 +99,7 @@ public partial class CellViewModel : ObservableObject
             // "1,234.5" parses as 1234.5, and "$5" also parses. Text that does not parse falls
             // through and shows as typed.
             if (NumberFormat is { } format
-                && double.TryParse(Text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var value))
+                && double.TryParse(Text, NumberStyles.Any, CultureInfo.InvariantCulture, out var value))
             {
                 return NumberFormatter.Format(value, format);
             }
@@ -211,16 +213,16 @@ public partial class CellViewModel : ObservableObject
     /// Whole-cell formatting setters. Unlike <see cref="SetUniformContent"/>, these preserve the cell's existing per-character rich-text runs
     /// and change just the one property across every run.
     /// </summary>
-    public void SetWholeBold(bool on) => ApplyToWholeCell(r => { var r2 = r; r2.Bold = on; return r2; }, () => Bold = on);
+    public void SetWholeBold(bool on) => ApplyToWholeCell(r => r with { Bold = on }, () => Bold = on);
 
-    public void SetWholeItalic(bool on) => ApplyToWholeCell(r => { var r2 = r; r2.Italic = on; return r2; }, () => Italic = on);
+    public void SetWholeItalic(bool on) => ApplyToWholeCell(r => r with { Italic = on }, () => Italic = on);
 
-    public void SetWholeUnderline(bool on) => ApplyToWholeCell(r => { var r2 = r; r2.Underline = on; return r2; }, () => Underline = on);
+    public void SetWholeUnderline(bool on) => ApplyToWholeCell(r => r with { Underline = on }, () => Underline = on);
 
-    public void SetWholeStrikethrough(bool on) => ApplyToWholeCell(r => { var r2 = r; r2.Strikethrough = on; return r2; }, () => Strikethrough = on);
+    public void SetWholeStrikethrough(bool on) => ApplyToWholeCell(r => r with { Strikethrough = on }, () => Strikethrough = on);
 
     /// <summary>Sets the foreground colour of the whole cell and of every one of its runs.</summary>
-    public void SetWholeForeground(Color color) => ApplyToWholeCell(r => { var r2 = r; r2.Foreground = color; return r2; }, () => ForegroundColor = color);
+    public void SetWholeForeground(Color color) => ApplyToWholeCell(r => r with { Foreground = color }, () => ForegroundColor = color);
 
     /// <summary>Toggles the corresponding whole-cell flag based on whether every character currently has it.</summary>
     public void ToggleWholeBold() => SetWholeBold(!IsAllBold);
@@ -241,7 +243,7 @@ public partial class CellViewModel : ObservableObject
     /// per-cell flags.
     /// </para>
     /// </summary>
-    private void ApplyToWholeCell(System.Func<CellRun, CellRun> transform, System.Action setFlag)
+    private void ApplyToWholeCell(Func<CellRun, CellRun> transform, Action setFlag)
     {
         // The flag must be set first. For a cell without rich runs, EffectiveRuns builds its
         // single run from the per-cell flags, so the transformed runs already carry the new value.
