@@ -1,3 +1,4 @@
+using System.Globalization;
 using SpreadsheetEditor.Controls.Models;
 
 namespace SpreadsheetEditor.Controls.Formulas
@@ -143,8 +144,7 @@ namespace SpreadsheetEditor.Controls.Formulas
                 return CellValue.Empty;
             // Numbers are tried before booleans. Anything that isn't a number, TRUE or FALSE (in
             // any case) stays text.
-            if (double.TryParse(raw, System.Globalization.NumberStyles.Any,
-                System.Globalization.CultureInfo.InvariantCulture, out var n))
+            if (double.TryParse(raw, NumberStyles.Any, CultureInfo.InvariantCulture, out var n))
                 return CellValue.FromNumber(n);
             if (raw.Equals("TRUE", StringComparison.OrdinalIgnoreCase))
                 return CellValue.FromBool(true);
