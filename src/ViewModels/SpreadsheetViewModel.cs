@@ -597,8 +597,7 @@ public partial class SpreadsheetViewModel : ObservableObject
         // Columns grow first, so rows added below are built at the new width.
         while (ColumnCount < columns)
         {
-            var c = ColumnCount;
-            Columns.Add(new ColumnViewModel(c, DefaultColumnWidth));
+            Columns.Add(new ColumnViewModel(ColumnCount, DefaultColumnWidth));
             foreach (var row in Rows)
             {
                 var cell = new CellViewModel();
@@ -685,7 +684,7 @@ public partial class SpreadsheetViewModel : ObservableObject
     /// <summary>Raised when the undo/redo availability changes (menu/toolbar refresh).</summary>
     public event Action? UndoStateChanged;
 
-    /// <summary>Records the current state as a undoable step (call before mutating).</summary>
+    /// <summary>Records the current state as an undoable step (call before mutating).</summary>
     public void Checkpoint()
     {
         var snapshot = ToCellData();
