@@ -173,14 +173,14 @@ public static class SpreadsheetPdfExporter
             colPt += ColumnWidthPx(sheet, c) * PxToPt;
         }
         double scale = colPt > contentWidth && colPt > 0 ? contentWidth / colPt : 1;
-        double k = PxToPt * scale;
+        double ptPerPx = PxToPt * scale;
 
         // Column left-positions (scaled); right == left + width, so adjacent cells share an exact edge.
         var colLeft = new float[lastColumn + 2];
         colLeft[0] = Margin;
         for (int c = 0; c <= lastColumn; c++)
         {
-            colLeft[c + 1] = colLeft[c] + (float)(ColumnWidthPx(sheet, c) * k);
+            colLeft[c + 1] = colLeft[c] + (float)(ColumnWidthPx(sheet, c) * ptPerPx);
         }
 
         var rowHeightPt = new float[lastRow + 1];
@@ -188,7 +188,7 @@ public static class SpreadsheetPdfExporter
         for (int r = 0; r <= lastRow; r++)
         {
             double heightPx = RowHeightPx(sheet, r);
-            rowHeightPt[r] = (float)(heightPx * k);
+            rowHeightPt[r] = (float)(heightPx * ptPerPx);
             rowTopPx[r + 1] = rowTopPx[r] + heightPx;
         }
 
@@ -216,7 +216,7 @@ public static class SpreadsheetPdfExporter
         return new PageLayout
         {
             LastRow = lastRow, LastColumn = lastColumn, Anchors = anchors, Covered = covered,
-            Spills = spills, NoLeftBorder = noLeftBorder, NoRightBorder = noRightBorder, Scale = k,
+            Spills = spills, NoLeftBorder = noLeftBorder, NoRightBorder = noRightBorder, Scale = ptPerPx,
             ColumnLeft = colLeft, RowHeightPt = rowHeightPt, RowTopPx = rowTopPx, GridTop = gridTop,
             ContentBottom = contentBottom, Pages = pages,
         };
@@ -516,7 +516,7 @@ public static class SpreadsheetPdfExporter
     {
         if (row >= sheet.RowCount) return 22;
         if (sheet.Rows[row].Height is { } explicitHeight) return explicitHeight;
-        double fontSize = sheet.Rows[row].Cells.Count == 0 ? 13 : sheet.Rows[row].Cells.Max(c => c.FontSize);
+        double fontSize = sheet.Rows[row].Cells.Count == 0 ? CellViewModel.DefaultFontSize : sheet.Rows[row].Cells.Max(c => c.FontSize);
         return Math.Max(22, fontSize + 8);
     }
 
