@@ -142,15 +142,15 @@ public static class ChartFactory
 
         // Data labels are the point of several of these charts, so give them room instead of
         // letting the cartesian default squeeze them in.
-        var pointsPerCategory = Math.Max(1, categories.Count * Math.Max(1, series.Count));
+        var pointCount = Math.Max(1, categories.Count * Math.Max(1, series.Count));
         // Worked example: width 600 with 5 categories and 2 series gives 600 / 10 = 60 per point.
         // Labels then stay on, at 60 * 0.30 = 18, clamped to 12.
-        var groupWidth = width / pointsPerCategory;
+        var widthPerPoint = width / pointCount;
         // Below 18 units per point, data labels are dropped even when requested, and the padding
         // stays at the narrow setting.
-        var drawLabels = showDataLabels && groupWidth >= 18d;
+        var drawLabels = showDataLabels && widthPerPoint >= 18d;
         // The label font scales with the space per point but stays between 6 and 12.
-        var labelSize = Math.Clamp(groupWidth * 0.30, 6d, 12d);
+        var labelSize = Math.Clamp(widthPerPoint * 0.30, 6d, 12d);
 
         var chart = new CartesianChart
         {
